@@ -394,4 +394,75 @@ public static class Network {
     static uint ToUInt(byte[] b) { return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3]; }
 }
 
+public static class Program {
+    [STAThread]
+    static void Main() {
+        Application.EnableVisualStyles();
+        Application.Run(new MainForm());
+    }
+}
+
+public sealed class MainForm : Form {
+    readonly ListBox list = new ListBox();
+    readonly TextBox address = new TextBox();
+    readonly TextBox output = new TextBox();
+    public MainForm() {
+        Text = "Recovery";
+        Width = 600;
+        Height = 460;
+        var discover = new Button { Text = "Discover", Left = 8, Top = 8, Width = 90 };
+        var scan = new Button { Text = "Scan", Left = 104, Top = 8, Width = 90 };
+        var connect = new Button { Text = "Connect", Left = 490, Top = 8, Width = 90 };
+        address.SetBounds(200, 10, 284, 24);
+        list.SetBounds(8, 40, 572, 150);
+        output.Multiline = true;
+        output.ReadOnly = true;
+        output.ScrollBars = ScrollBars.Vertical;
+        output.SetBounds(8, 196, 572, 220);
+        discover.Click += (s, e) => Search(Network.Discover);
+        scan.Click += (s, e) => Search(Network.Scan);
+        connect.Click += (s, e) => {
+            string ip = address.Text.Trim();
+            Run(() => {
+                using (TcpClient c = Network.Connect(ip, 5000)) {
+                    Network.Verify(c);
+                }
+                Log("Verified the unit at " + ip + ".");
+            });
+        };
+        list.SelectedIndexChanged += (s, e) => {
+            var device = list.SelectedItem as Device;
+            if (device != null) {
+                address.Text = device.Address;
+            }
+        };
+        Controls.AddRange(new Control[] { discover, scan, address, connect, list, output });
+    }
+    // Jobs log from worker threads, so lines reach the box on the UI thread.
+    void Log(string line) {
+        BeginInvoke((Action)(() => output.AppendText(line + Environment.NewLine)));
+    }
+    // Jobs run off the UI thread, and any error they throw becomes a log line instead of closing
+    // the window.
+    void Run(Action job) {
+        Task.Run(() => {
+            try {
+                job();
+            } catch (Exception error) {
+                Log(error.Message);
+            }
+        });
+    }
+    void Search(Func<Action<string>, List<Device>> find) {
+        Run(() => {
+            List<Device> devices = find(Log);
+            Log("Found " + devices.Count + " device(s).");
+            BeginInvoke((Action)(() => {
+                list.Items.Clear();
+                list.Items.AddRange(devices.ToArray());
+            }));
+        });
+    }
+}
+
 }
