@@ -298,8 +298,9 @@ public static class Network {
             client.Close();
             throw;
         } finally {
-            if (pending != null) {
-                // The wait handle is closed on every path, including a timeout.
+            // The wait handle is closed only once the connect has completed: under Mono, a connect
+            // that ends after a timeout sets its handle, and a closed one throws on a pool thread.
+            if (pending != null && pending.IsCompleted) {
                 pending.AsyncWaitHandle.Close();
             }
         }
@@ -328,9 +329,9 @@ public static class Network {
                 buffer.Append(Encoding.ASCII.GetString(data, 0, got));
             } catch (IOException error) {
                 var socket = error.InnerException as SocketException;
-                // Only read timeouts are retried; other I/O errors and a closed connection abort
-                // the check.
-                if (socket == null || socket.SocketErrorCode != SocketError.TimedOut) {
+                // Only read timeouts, which Mono reports as WouldBlock, are retried; other I/O
+                // errors and a closed connection abort the check.
+                if (socket == null || (socket.SocketErrorCode != SocketError.TimedOut && socket.SocketErrorCode != SocketError.WouldBlock)) {
                     throw;
                 }
             }
@@ -373,7 +374,7 @@ public static class Network {
         int done = 0;
         // At most 16 probes run at once, each with a 450 ms connect timeout. Unreachable hosts are
         // skipped silently.
-        Parallel.ForEach(hosts, new ParallelOptions { MaxDegreeOfParallelism = 16 }, ip => {
+        Action<string> probe = ip => {
             try {
                 using (TcpClient c = Connect(ip, 450)) {
                     Verify(c);
@@ -388,7 +389,27 @@ public static class Network {
             if (count % 32 == 0) {
                 log("Checked " + count + " of " + hosts.Count + " local addresses...");
             }
-        });
+        };
+        // The probes run on threads of their own: under Mono a connect completes on a pool thread,
+        // which probes blocking pool threads would hold off until their connects time out.
+        var queue = new Queue<string>(hosts);
+        var workers = new List<Thread>();
+        for (int i = 0; i < 16; i++) {
+            workers.Add(new Thread(() => {
+                for (;;) {
+                    string ip;
+                    lock (queue) {
+                        if (queue.Count == 0) {
+                            return;
+                        }
+                        ip = queue.Dequeue();
+                    }
+                    probe(ip);
+                }
+            }));
+            workers[i].Start();
+        }
+        workers.ForEach(worker => worker.Join());
         return devices;
     }
     static uint ToUInt(byte[] b) { return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3]; }

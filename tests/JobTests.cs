@@ -1,5 +1,8 @@
+using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using PoolLabRecovery;
 using Xunit;
 
@@ -28,5 +31,30 @@ public class JobTests {
             Network.Verify(c);
         }
         Assert.Throws<SocketException>(() => Network.Connect("10.77.0.1", 5000));
+    }
+
+    // Scan as a process of its own, which, unlike the test host, an exception thrown on a pool
+    // thread ends: the connects that Scan gave up on end some seconds after it returns.
+    public static int Main(string[] args) {
+        foreach (Device device in Network.Scan(line => { })) {
+            Console.WriteLine(device.Address + " " + device.Name);
+        }
+        Thread.Sleep(4000);
+        return 0;
+    }
+
+    [Fact]
+    public void ScanListsBothUnitsAsVerified() {
+        InsideLan();
+        var start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(JobTests).Assembly.CodeBase).LocalPath + "\"") {
+            UseShellExecute = false, RedirectStandardOutput = true
+        };
+        using (Process scan = Process.Start(start)) {
+            var lines = scan.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l);
+            scan.WaitForExit();
+            Assert.Equal(0, scan.ExitCode);
+            Assert.Equal(new[] { "10.77.0.2", "10.77.0.3" }, lines.Select(l => l.Split(' ')[0]));
+            Assert.All(lines, l => Assert.EndsWith(" (verified)", l));
+        }
     }
 }
